@@ -92,6 +92,7 @@ namespace OfferServiceBLL
             _requireAdminAccessRights = requireAdminAccessRights;
 
             _offerServiceHostUriSecure = offerServiceHostUri;
+            _fallbackOfferHostUrl = fallbackOfferHostUrl;
             this._fallbackOfferInfo = new FallbackOffer(fallbackOfferHostUrl, fallbackOfferFileName, fallbackOfferDetailsName);
 
             _offerListTimer = Stopwatch.StartNew();
@@ -417,7 +418,7 @@ namespace OfferServiceBLL
 
                     if (
                         !this._offerServiceParam.OfferValidatorService.IsSatisfyOfferTemplateFormat(
-                            offerDetail.OfferDetailStr.Trim(), "data-render,Content,Buttons", OfferTemplateFormat.Simple))
+                            offerDetail.OfferDetailStr.Trim(), "data-render,Content,Buttons", OfferTemplateFormat.Xml))
                     {
                         this._offerServiceParam.LogWriter.Warning("OfferId: " + currentOffer.OfferId + ", IsSatisfyOfferTemplateFormat=false");
                         this._offerServiceParam.EventService.BundleOfferRejected("IsSatisfyOfferTemplateFormat", currentOffer.OfferId, currentOffer.OfferType.ToString(), currentOffer.RatePredictId);

@@ -1,0 +1,6 @@
+namespace OfferServiceBLL.WizardFramework
+{
+    public class WizardConfig
+    {
+    }
+}
