@@ -23,12 +23,13 @@ namespace Tests
         public static readonly string Root = Environment.GetEnvironmentVariable("TEST_ROOT") ?? Path.GetTempPath();
         public static readonly string Host = "http://127.0.0.1:" + Environment.GetEnvironmentVariable("OFFER_PORT");
         public static readonly string NotificationFile = Path.Combine(Root, "notification.json");
+        public static readonly StringWriter Log = new StringWriter();
         public static readonly OfferServiceParam Param;
         public static readonly OfferValidatorParam ValidatorParam;
 
         static Machine()
         {
-            var logWriter = new LogWriter(new StreamWriter(Path.Combine(Root, "tests.log"), true));
+            var logWriter = new LogWriter(Log);
             var registryHelper = new RegistryHelper();
             var enumHelper = new EnumHelper();
             var dateTimeProvider = new DateTimeProvider();
@@ -66,6 +67,11 @@ namespace Tests
         public static OfferValidatorService Validator
         {
             get { return (OfferValidatorService)Param.OfferValidatorService; }
+        }
+
+        public static double SecondsAgo(TimeSpan age)
+        {
+            return Param.DateTimeConverter.GetTotalSeconds(DateTime.UtcNow - age);
         }
 
         public static OfferData Offer(BundleResponseDataOfferItems item)
