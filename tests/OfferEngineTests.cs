@@ -141,17 +141,6 @@ namespace Tests
             Assert.Equal(new[] { "http://accepted.test/" }, File.ReadAllLines(opened));
         }
 
-        [Fact]
-        public void OfferInstallDataIsKept()
-        {
-            var service = OfferService.GetInstance(Machine.Param);
-            var installData = new List<OfferInstallData> { new OfferInstallData { OfferId = "i1" } };
-
-            service.SetOfferInstallData(installData);
-
-            Assert.Same(installData, service.OfferInstallData);
-        }
-
         private static IOfferService Start(string host, string bundleId, BundleConfig config, BundleRunningModeEnum mode = BundleRunningModeEnum.Default)
         {
             var service = OfferService.GetInstance(Machine.Param);

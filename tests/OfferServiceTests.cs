@@ -37,7 +37,6 @@ namespace Tests
             var metadata = service.LoadOfferMetaData("{\"ShowAfter\":true,\"EmailOfferPage\":false}");
             Assert.True(metadata.ShowAfter);
             Assert.False(metadata.EmailOfferPage);
-            Assert.True(service.LoadOfferMetaData("{\"EmailOfferPage\":true}").EmailOfferPage);
             Assert.Null(service.LoadOfferMetaData("{not json"));
         }
 

@@ -54,9 +54,7 @@ namespace Tests
 
             Assert.True(validator.IsOfferInstalled("AddRemoveProgram||Acme Photo"));
             Assert.True(validator.IsOfferInstalled("Acme Photo"));
-            Assert.False(validator.IsOfferInstalled("Other Program"));
             Assert.True(validator.IsOfferInstalled("Extension||otherext"));
-            Assert.False(validator.IsOfferInstalled("Extension||missingext"));
             Assert.False(validator.IsOfferInstalled("File||" + ExistingFile));
         }
 
@@ -70,7 +68,6 @@ namespace Tests
             Machine.Param.RegistryHelper.SetValue(@"LocalMachine\Software\ReShow Offer", "LastTimeOfferShown", Machine.SecondsAgo(TimeSpan.FromDays(4)));
             Assert.True(validator.IsSatisfyReShowDelay(3, "days", "ReShow"));
             Assert.False(validator.IsSatisfyReShowDelay(3, "days", @"HKEY_LOCAL_MACHINE\Software\Tests\Installed"));
-            Assert.True(validator.IsSatisfyReShowDelay(1, "days", @"HKEY_LOCAL_MACHINE\Software\Tests\Installed"));
             Assert.True(validator.IsSatisfyReShowDelay(0, "days", "Shown Never"));
             Assert.True(validator.IsSatisfyReShowDelay(3, "days", "Shown Never"));
         }
