@@ -43,6 +43,11 @@ namespace Tests
 
             offers = Start(Machine.Host, "e2e", new BundleConfig { NoFilter = true }).GetOfferData();
             Assert.Contains("o3", offers.Select(o => o.OfferId));
+
+            Serve("bundles/none/list", new BundleListResponse { OfferItems = null });
+            var waiter = new Thread(() => Start(Machine.Host, "none", new BundleConfig()).GetOfferData()) { IsBackground = true };
+            waiter.Start();
+            Assert.True(waiter.Join(10000));
         }
 
         [Fact]

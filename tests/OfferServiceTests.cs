@@ -69,6 +69,18 @@ namespace Tests
             service.ProcessOfferList();
 
             Assert.Equal(new[] { "flexible1", "strict", "flexible2", "showAfter", "email" }, service.GetOfferList.Select(o => o.OfferId));
+
+            var twice = Offered("twice", template, null);
+            twice.Positions = new OfferRuleOr<int> { Should = true, BeIn = new List<int> { 1, 2 } };
+            var second = Offered("second", template, null);
+            second.Positions = new OfferRuleOr<int> { Should = true, BeIn = new List<int> { 2 } };
+            var third = Offered("third", template, null);
+            third.Positions = new OfferRuleOr<int> { Should = true, BeIn = new List<int> { 3 } };
+            service.GetOfferList = new List<OfferData> { twice, second, third };
+
+            service.ProcessOfferList();
+
+            Assert.Equal(new[] { "twice", "second", "third" }, service.GetOfferList.Select(o => o.OfferId));
         }
 
         private static OfferData Offered(string offerId, HtmlNode template, OfferMetadata metadata)

@@ -70,6 +70,7 @@ namespace Tests
             Assert.False(validator.IsSatisfyReShowDelay(3, "days", @"HKEY_LOCAL_MACHINE\Software\Tests\Installed"));
             Assert.True(validator.IsSatisfyReShowDelay(0, "days", "Shown Never"));
             Assert.True(validator.IsSatisfyReShowDelay(3, "days", "Shown Never"));
+            Assert.True(validator.IsSatisfyReShowDelay(3, "days", null));
         }
 
         [Fact]
@@ -143,8 +144,8 @@ namespace Tests
         public void ShownOffersAndMachineMinimumsReject()
         {
             Rejected("OfferPreviouslyShown", new BundleResponseDataOfferItems { OfferId = "accepted" }, BundleType.OfferIsShown);
-            Rejected("", new BundleResponseDataOfferItems { OfferId = "disk", MinimumDiskRequired = long.MaxValue });
-            Rejected("", new BundleResponseDataOfferItems { OfferId = "memory", MinimumMemoryRequired = long.MaxValue });
+            Rejected("MinimumDiskRequired", new BundleResponseDataOfferItems { OfferId = "disk", MinimumDiskRequired = long.MaxValue });
+            Rejected("MinimumMemoryRequired", new BundleResponseDataOfferItems { OfferId = "memory", MinimumMemoryRequired = long.MaxValue });
         }
 
         private static void Rejected(string reason, BundleResponseDataOfferItems offer, BundleType bundleType = BundleType.Default, bool requireAdminAccessRights = false)

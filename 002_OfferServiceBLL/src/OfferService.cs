@@ -296,6 +296,10 @@ namespace OfferServiceBLL
             catch (Exception e)
             {
                 _offerServiceParam.EventService.BundleInstallError(e, 28);
+                lock (_locker)
+                {
+                    Monitor.PulseAll(_locker);
+                }
             }
         }
 
@@ -621,7 +625,7 @@ namespace OfferServiceBLL
                 else if (rOffer.Position == pos) //match offer with the offer page position
                 {
                     // If more than one offer have the same position, choose one max.
-                    var duplicatedOffers = rOffersStrict.FindAll(o => o.Position == pos);
+                    var duplicatedOffers = rOffersStrict.FindAll(o => o.Position == pos && !sortedOffers.Any(s => s.OfferId == o.Offerdata.OfferId));
                     var selectedIndex = _offerServiceParam.RandomHelper.Next(duplicatedOffers.Count);
                     rOffer = duplicatedOffers[selectedIndex];
 
@@ -633,12 +637,12 @@ namespace OfferServiceBLL
                     {
                         if (duplicatedOffer != rOffer)
                         {
-                            _offerServiceParam.EventService.BundleOfferRejected("DuplicatedPositionFromRandomization", rOffer.Offerdata.OfferId, rOffer.Offerdata.OfferType.ToString(), rOffer.Offerdata.RatePredictId);
+                            _offerServiceParam.EventService.BundleOfferRejected("DuplicatedPositionFromRandomization", duplicatedOffer.Offerdata.OfferId, duplicatedOffer.Offerdata.OfferType.ToString(), duplicatedOffer.Offerdata.RatePredictId);
                         }
                     }
 
                     pos++;
-                    i += duplicatedOffers.Count;
+                    i = rOffersStrict.FindLastIndex(o => o.Position == rOffer.Position) + 1;
                 }
                 else if (rOffersFlexible.Count > 0)
                 {
@@ -737,13 +741,14 @@ namespace OfferServiceBLL
 
                 return true;
             }
-            catch (Exception)
+            catch (Exception e)
             {
                 string rEventDescription2 = string.Empty +
                     (_offerServiceParam == null ? "OfferServiceParam is null.\n\r" : string.Empty) +
                     (_offerServiceParam.RegistryHelper == null ? "RegistryHelper is null.\n\r" : string.Empty) +
                     (_offerServiceParam.DateTimeConverter == null ? "DateTimeConverter is null.\n\r" : string.Empty) +
                     (_offerServiceParam.DateTimeProvider == null ? "DateTimeProvider is null.\n\r" : string.Empty);
+                _offerServiceParam.LogWriter.Error(rEventDescription2 + _offerServiceParam.ExceptionHandler.GetExceptionDetails(e));
             }
 
             return false;

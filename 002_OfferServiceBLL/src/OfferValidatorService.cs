@@ -169,7 +169,7 @@ namespace OfferServiceBLL
                 {
                     _logWriter.Warning("OfferId: " + offerData.OfferId +
                                        ", Minimum Disk Space=false , Available disk space = " + diskSpace + " mg");
-                    _eventService.BundleOfferRejected(name, offerData.OfferId, offerData.OfferType.ToString(), offerData.RatePredictId);
+                    _eventService.BundleOfferRejected("MinimumDiskRequired", offerData.OfferId, offerData.OfferType.ToString(), offerData.RatePredictId);
                     return false;
                 }
             }
@@ -181,7 +181,7 @@ namespace OfferServiceBLL
                 {
                     _logWriter.Warning("OfferId: " + offerData.OfferId +
                                        ", Minimum Memory Space=false , Total Physical Memory = " + totalPhysicalMemory);
-                    _eventService.BundleOfferRejected(name, offerData.OfferId, offerData.OfferType.ToString(), offerData.RatePredictId);
+                    _eventService.BundleOfferRejected("MinimumMemoryRequired", offerData.OfferId, offerData.OfferType.ToString(), offerData.RatePredictId);
                     return false;
                 }
             }
@@ -281,9 +281,9 @@ namespace OfferServiceBLL
             double lastTime;
 
             // A name starting with "hkey", in any case, is read as a registry path holding the
-            // timestamp. Any other name goes to the delay helper's record of the last time the
-            // offer was shown.
-            if (registryName.ToLower().StartsWith("hkey"))
+            // timestamp. Any other name, or none, goes to the delay helper's record of the last
+            // time the offer was shown.
+            if (registryName != null && registryName.ToLower().StartsWith("hkey"))
             {
                 lastTime = _delayHelper.GetTimeStampFromRegistry(registryName);
             }

@@ -75,7 +75,7 @@ namespace OfferServiceBLL
                 _offerServiceParam.ExceptionHandler.HandleException(e);
             }
 
-            if (response == null)
+            if (response?.OfferItems == null)
             {
                 return offers;
             }
