@@ -86,7 +86,7 @@ namespace DevLib.Utilities.ClientFiltersHelper
 
             // The target must be a public static method whose parameters accept (offerId,
             // dynamicAction) in this order.
-            var args = new List<object>() { offerId, dynamicAction }.Cast<object>().ToArray();
+            var args = new object[] { offerId, dynamicAction };
 
             //null --> static Method
             return classTypeInAssembly.GetMethod(runMethodName).Invoke(null, args);
@@ -142,8 +142,7 @@ namespace DevLib.Utilities.ClientFiltersHelper
                     return false;
                 }
 
-                IClientFilterDynamicOperator checker;
-                checker = GetTypeOperator(action.Unit);
+                IClientFilterDynamicOperator checker = GetTypeOperator(action.Unit);
 
                 var operatorEnum = GetEnumFromString<ClientFiltersDelayOperatorEnum>(action.Operator);
 
