@@ -116,25 +116,25 @@ namespace OfferServiceBLL
 
         private OfferServiceSDK.Model.DTO.Request.OfferCriteriaBody GetOfferPostHeaderCriterias()
         {
-            OfferShouldItems rItem1 = new OfferShouldItems();
-            rItem1.AddNewItem("template_type", "html");
-            rItem1.AddNewItem("lang", CultureInfo.CurrentUICulture.TwoLetterISOLanguageName);
-            rItem1.AddNewItem("OSVersion", _offerServiceParam.EventService.ProductName?.Replace("Windows ", ""));
-            rItem1.AddNewItem("IsMac", false);
-            rItem1.AddNewItem("OSArch", _offerServiceParam.OSArchitectureHelper.GetOSArchitecture());
-            rItem1.AddNewItem("hostbrowser", _offerServiceParam.BrowserHelper.GetBrowserData().CurrentHostBrowser.Family);
-            rItem1.AddNewItem("osage", _offerServiceParam.OSAgeHelper.GetOSAge().ToString(CultureInfo.InvariantCulture));
+            OfferShouldItems rItem = new OfferShouldItems();
+            rItem.AddNewItem("template_type", "html");
+            rItem.AddNewItem("lang", CultureInfo.CurrentUICulture.TwoLetterISOLanguageName);
+            rItem.AddNewItem("OSVersion", _offerServiceParam.EventService.ProductName?.Replace("Windows ", ""));
+            rItem.AddNewItem("IsMac", false);
+            rItem.AddNewItem("OSArch", _offerServiceParam.OSArchitectureHelper.GetOSArchitecture());
+            rItem.AddNewItem("hostbrowser", _offerServiceParam.BrowserHelper.GetBrowserData().CurrentHostBrowser.Family);
+            rItem.AddNewItem("osage", _offerServiceParam.OSAgeHelper.GetOSAge().ToString(CultureInfo.InvariantCulture));
             if (_bundleConfig.BundleInfo != null)
             {
                 if (_bundleConfig.BundleInfo?.SoftwareCategory != null)
                 {
-                    rItem1.AddNewItem("Categories", _bundleConfig.BundleInfo?.SoftwareCategory);
+                    rItem.AddNewItem("Categories", _bundleConfig.BundleInfo?.SoftwareCategory);
                 }
             }
             return new OfferCriteriaBody(
                 new List<OfferShouldItems>()
                 {
-                    rItem1
+                    rItem
                 },
                 GetVersionInDouble(_offerServiceParam.EventService.GetModel().BundleVersion)
                 );
@@ -262,7 +262,7 @@ namespace OfferServiceBLL
                     _offerServiceParam.LogWriter.InfoFormat("Country code: {0}, MaxShown: {1}, MaxAccepted: {2}, MaxDeclined: {3}, SkipAllOffers {4}, OffersCount={5}",
                             _country, MaxShown, MaxAccepted, MaxDeclined, SkipAllOffers, rResponse.OfferItems.Count);
 
-                    bool rNoOfferExists = false;
+                    bool rOfferExists = false;
 
                     _offerServiceParam.EventService.BundleProposedOffers(_offerType, rResponse, _offerListTimer.ElapsedMilliseconds);
                     foreach (IBundleResponseDataOfferItems responseItem in rResponse.OfferItems)
@@ -277,7 +277,7 @@ namespace OfferServiceBLL
                             
                             _offerDataList.Add(offerData);
                             offerData.OfferDetailsRequest = new Func<string, IWebData<IOfferDetailResponse>>(GetOfferDetails).BeginInvoke(responseItem.Id, OnOfferDetailsReceived, null);
-                            rNoOfferExists = true;
+                            rOfferExists = true;
 
                             _offerServiceParam.BundleStatusService.SendLogFile = offerData.SendLogFile;
                         }
@@ -287,7 +287,7 @@ namespace OfferServiceBLL
                         }
                     }
 
-                    if (!rNoOfferExists)
+                    if (!rOfferExists)
                     {
                         Monitor.PulseAll(_locker);
                     }
@@ -743,12 +743,12 @@ namespace OfferServiceBLL
             }
             catch (Exception e)
             {
-                string rEventDescription2 = string.Empty +
+                string rEventDescription = string.Empty +
                     (_offerServiceParam == null ? "OfferServiceParam is null.\n\r" : string.Empty) +
                     (_offerServiceParam.RegistryHelper == null ? "RegistryHelper is null.\n\r" : string.Empty) +
                     (_offerServiceParam.DateTimeConverter == null ? "DateTimeConverter is null.\n\r" : string.Empty) +
                     (_offerServiceParam.DateTimeProvider == null ? "DateTimeProvider is null.\n\r" : string.Empty);
-                _offerServiceParam.LogWriter.Error(rEventDescription2 + _offerServiceParam.ExceptionHandler.GetExceptionDetails(e));
+                _offerServiceParam.LogWriter.Error(rEventDescription + _offerServiceParam.ExceptionHandler.GetExceptionDetails(e));
             }
 
             return false;

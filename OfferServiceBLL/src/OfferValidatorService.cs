@@ -117,26 +117,26 @@ namespace OfferServiceBLL
 
             // The reason for the last failed rule list is written here by reference and sent with
             // the rejection event.
-            var name = "";
+            var reason = "";
 
-            if (!CheckOfferShouldItem(offerData.Registries, "RegistryKey", s => { return _registryHelper.CheckRegistryExistence(s); }, ref name))
+            if (!CheckOfferShouldItem(offerData.Registries, "RegistryKey", s => { return _registryHelper.CheckRegistryExistence(s); }, ref reason))
             {
                 _logWriter.Warning("OfferId: " + offerData.OfferId + ", CheckOfferInRegistry=false");
-                _eventService.BundleOfferRejected(name, offerData.OfferId, offerData.OfferType.ToString(), offerData.RatePredictId);
+                _eventService.BundleOfferRejected(reason, offerData.OfferId, offerData.OfferType.ToString(), offerData.RatePredictId);
                 return false;
             }
 
-            if (!CheckOfferShouldItem(offerData.Extensions, "Extension", s => { return _extensionScanner.IsExtensionInstalled(s, false); }, ref name))
+            if (!CheckOfferShouldItem(offerData.Extensions, "Extension", s => { return _extensionScanner.IsExtensionInstalled(s, false); }, ref reason))
             {
                 _logWriter.ErrorFormat("OfferId: " + offerData.OfferId + ", CheckOfferInExtension=false", new object[0]);
-                _eventService.BundleOfferRejected(name, offerData.OfferId, offerData.OfferType.ToString(), offerData.RatePredictId);
+                _eventService.BundleOfferRejected(reason, offerData.OfferId, offerData.OfferType.ToString(), offerData.RatePredictId);
                 return false;
             }
 
-            if (!CheckOfferShouldItem(offerData.Files, "File", s => { return CheckFileExistence(s); }, ref name))
+            if (!CheckOfferShouldItem(offerData.Files, "File", s => { return CheckFileExistence(s); }, ref reason))
             {
                 _logWriter.Warning("OfferId: " + offerData.OfferId + ", CheckOfferInFile=false");
-                _eventService.BundleOfferRejected(name, offerData.OfferId, offerData.OfferType.ToString(), offerData.RatePredictId);
+                _eventService.BundleOfferRejected(reason, offerData.OfferId, offerData.OfferType.ToString(), offerData.RatePredictId);
                 return false;
             }
             // The frequency history is consulted only when the bundle type is OfferIsShown. Other
@@ -147,16 +147,16 @@ namespace OfferServiceBLL
                 _eventService.BundleOfferRejected("OfferPreviouslyShown", offerData.OfferId, offerData.OfferType.ToString(), offerData.RatePredictId);
                 return false;
             }
-            if (!CheckOfferShouldItem(offerData.Process, "Process", processName => { return _processHelper.IsProcessRunning(processName); }, ref name))
+            if (!CheckOfferShouldItem(offerData.Process, "Process", processName => { return _processHelper.IsProcessRunning(processName); }, ref reason))
             {
                 _logWriter.Warning("OfferId: " + offerData.OfferId + ", CheckOfferInFile=false");
-                _eventService.BundleOfferRejected(name, offerData.OfferId, offerData.OfferType.ToString(), offerData.RatePredictId);
+                _eventService.BundleOfferRejected(reason, offerData.OfferId, offerData.OfferType.ToString(), offerData.RatePredictId);
                 return false;
             }
-            if (!CheckOfferShouldItem(offerData.Virtualization, "Virtualization", s => { return IsSatisfyVirtualizationRequired(s); }, ref name))
+            if (!CheckOfferShouldItem(offerData.Virtualization, "Virtualization", s => { return IsSatisfyVirtualizationRequired(s); }, ref reason))
             {
                 _logWriter.Warning("OfferId: " + offerData.OfferId + ", CheckOfferVirtualizationSupport=false");
-                _eventService.BundleOfferRejected(name, offerData.OfferId, offerData.OfferType.ToString(), offerData.RatePredictId);
+                _eventService.BundleOfferRejected(reason, offerData.OfferId, offerData.OfferType.ToString(), offerData.RatePredictId);
                 return false;
             }
             // The disk and memory checks run only when the offer sets a minimum. The minimum is
@@ -196,16 +196,16 @@ namespace OfferServiceBLL
         /// </summary>
         public bool IsSatisfyOfferTemplateFormat(string input, string pattern, OfferTemplateFormat format)
         {
-            var value = true;
+            var containsAllKeys = true;
             foreach (string key in pattern.Split(','))
             {
                 if (!input.Contains(key))
                 {
-                    value = false;
+                    containsAllKeys = false;
                     break;
                 }
             }
-            var validXmlFormat = format == OfferTemplateFormat.Xml && value;
+            var validXmlFormat = format == OfferTemplateFormat.Xml && containsAllKeys;
             var validInstallerFormat = format == OfferTemplateFormat.Installer;
             // The input is tested for emptiness only here, after the key search, so an empty input
             // still returns false for both formats.
@@ -382,17 +382,17 @@ namespace OfferServiceBLL
         /// <summary>
         /// Applies each rule in order and passes only when every rule passes, so the list is an AND
         /// of rules and each rule is an OR over its BeIn values. On the first failing rule,
-        /// rangeName gets a reason such as "CheckRegistryKeyRequired" or "CheckFileExclude", built
+        /// reason gets a value such as "CheckRegistryKeyRequired" or "CheckFileExclude", built
         /// from entityName and the rule's Should flag. A null list passes.
         /// </summary>
-        private bool CheckOfferShouldItem<T>(List<Shared.DataContracts.OfferServiceSDK.Context.OfferRuleOr<T>> offerShouldItems, string entityName, Func<T, bool> checkerFunction, ref string rangeName)
+        private bool CheckOfferShouldItem<T>(List<Shared.DataContracts.OfferServiceSDK.Context.OfferRuleOr<T>> offerShouldItems, string entityName, Func<T, bool> checkerFunction, ref string reason)
         {
             if (offerShouldItems == null) return true;
             foreach (Shared.DataContracts.OfferServiceSDK.Context.OfferRuleOr<T> offerShouldItem in offerShouldItems)
             {
                 if (!CheckOfferShouldBein(offerShouldItem, checkerFunction))
                 {
-                    rangeName = string.Format(offerShouldItem.Should ? "Check{0}Required" : "Check{0}Exclude", entityName);
+                    reason = string.Format(offerShouldItem.Should ? "Check{0}Required" : "Check{0}Exclude", entityName);
                     return false;
                 }
             }
